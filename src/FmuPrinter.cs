@@ -462,7 +462,7 @@ namespace lorbelio
                 {
                     #region " Loop~Refeeding data "
                     Thread.Sleep(3000);
-                    SysFun.PrintZReport(udpClient.Client.RemoteEndPoint.ToString());
+                    SysFun.PrintZReport(Fetch_DeviceAddress(udpClient));
                     FirstRefeed = true;
                     #endregion
                 }
@@ -470,7 +470,7 @@ namespace lorbelio
                 else if (ex.Message.ToString().Trim() == "14" || ex.Message.ToString().Trim() == "24" || ex.Message.ToString().Trim() == "18")
                 {
                     FirstRefeed = false;
-                    SysFun.PrintZReport(udpClient.Client.RemoteEndPoint.ToString());
+                    SysFun.PrintZReport(Fetch_DeviceAddress(udpClient));
                     FirstRefeed = true;
                     throw new Exception("DateLimit");
                 }
@@ -518,14 +518,11 @@ namespace lorbelio
         bool SDNP_QUERY(ref UdpClient udpClient)
         {
             byte[] SendDataPacket = Fetc_SendHeaderInfo(0, this.FSNNumber, null);
-            udpClient.Send(SendDataPacket, SendDataPacket.Length);
+            Send(udpClient, SendDataPacket);
 
-            IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
             byte[] ReplyDataPacket = null;
 
-            var asyncResult = udpClient.BeginReceive(null, null);
-            if (!asyncResult.AsyncWaitHandle.WaitOne(500, true)) { throw new Exception("PD"); }
-            byte[] receiveData = udpClient.EndReceive(asyncResult, ref RemoteIpEndPoint);
+            byte[] receiveData = Receive(udpClient, 500);
 
             if (Check_ReceivedDataValid(SendDataPacket, receiveData, ref ReplyDataPacket))//DataCheckSum
               { return true; }
@@ -541,18 +538,60 @@ namespace lorbelio
         bool SDNP_SYNC(ref UdpClient udpClient)
         {
             byte[] SendDataPacket = Fetc_SendHeaderInfo(1, this.FSNNumber, null);
-            udpClient.Send(SendDataPacket, SendDataPacket.Length);
+            Send(udpClient, SendDataPacket);
 
-            IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
             byte[] ReplyDataPacket = null;
 
-            var asyncResult = udpClient.BeginReceive(null, null);
-            if (!asyncResult.AsyncWaitHandle.WaitOne(500, true)) throw new Exception("PD");
-
-            byte[] receiveData = udpClient.EndReceive(asyncResult, ref RemoteIpEndPoint);
+            byte[] receiveData = Receive(udpClient, 500);
             if (Check_ReceivedDataValid(SendDataPacket, receiveData, ref ReplyDataPacket))//DataCheckSum
              { return true; }
             else return false;
+        }
+        #endregion
+
+        #region " Transport "
+        /// <summary>
+        /// The serial port that ComFmuPrinter hands in; null for a UDP device.
+        /// </summary>
+        internal Mycom ComPort;
+
+        void Send(UdpClient udpClient, byte[] DataPacket)
+        {
+            if (ComPort != null) ComPort.Write(DataPacket);
+            else udpClient.Send(DataPacket, DataPacket.Length);
+        }
+
+        /// <summary>
+        /// One reply frame, or "PD" when none comes within iTimeout ms. On the serial port the
+        /// frame is the 12-byte header, then the payload length its bytes 6-7 give; fewer bytes
+        /// than asked is no answer.
+        /// </summary>
+        byte[] Receive(UdpClient udpClient, int iTimeout)
+        {
+            if (ComPort != null)
+            {
+                byte[] header = ComPort.Read(12);
+                if (header.Length < 12) throw new Exception("PD");
+                int iLength = header[6] + header[7] * 256;
+                byte[] frame = new byte[12 + iLength];
+                header.CopyTo(frame, 0);
+                byte[] data = ComPort.Read(iLength);
+                if (data.Length < iLength) throw new Exception("PD");
+                data.CopyTo(frame, 12);
+                return frame;
+            }
+            IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
+            var asyncResult = udpClient.BeginReceive(null, null);
+            if (!asyncResult.AsyncWaitHandle.WaitOne(iTimeout, true)) { throw new Exception("PD"); }
+            return udpClient.EndReceive(asyncResult, ref RemoteIpEndPoint);
+        }
+
+        /// <summary>
+        /// The address SysFun.PrintZReport reaches the device by: "ip:port", or "COMn".
+        /// </summary>
+        string Fetch_DeviceAddress(UdpClient udpClient)
+        {
+            return ComPort != null ? "COM" + ComPort.PortNum : udpClient.Client.RemoteEndPoint.ToString();
         }
         #endregion
 
@@ -581,16 +620,13 @@ namespace lorbelio
                     MyDataPacket[SendDataPacket.Length + i] = RequestDataPacket[i];
 
                 }
-                udpClient.Send(MyDataPacket, MyDataPacket.Length);
+                Send(udpClient, MyDataPacket);
 
-                IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
                 byte[] receiveDataByte = null;
 
-                var asyncResult = udpClient.BeginReceive(null, null);
                 // Ordinary commands get a 5 s reply window. Query and sync get 500 ms, and report
                 // packets get 1 s.
-                if (!asyncResult.AsyncWaitHandle.WaitOne(5000, true)) { throw new Exception("PD"); }
-                byte[] receiveData = udpClient.EndReceive(asyncResult, ref RemoteIpEndPoint);
+                byte[] receiveData = Receive(udpClient, 5000);
 
                 #region " Check receiveData for ERROR CODE"
                 try
@@ -625,17 +661,12 @@ namespace lorbelio
                                         // the previous round is sent here, which asks the device
                                         // for the next packet.
                                         if (!start)
-                                        { udpClient.Send(MyDataPacket, MyDataPacket.Length); }
+                                        { Send(udpClient, MyDataPacket); }
 
                                         #region " Received data while (true) "
                                         while (true)
                                         {
-                                            asyncResult = udpClient.BeginReceive(null, null);
-                                            if (!asyncResult.AsyncWaitHandle.WaitOne(1000, true))
-                                            {
-                                                throw new Exception("PD");
-                                            }
-                                            receiveData = udpClient.EndReceive(asyncResult, ref RemoteIpEndPoint);
+                                            receiveData = Receive(udpClient, 1000);
                                             string mystring = "";
                                             for (int i = 0; i < receiveData.Length; i++)
                                             {
@@ -680,7 +711,7 @@ namespace lorbelio
                                                 #region " Received report data "
                                                 string SendString = "B" + Fetch_ReadFiscalDataCheckSum(Encoding.Default.GetBytes(sContent)) + sContent;
                                                 MyDataPacket = Encoding.Default.GetBytes(SendString);
-                                                udpClient.Send(MyDataPacket, MyDataPacket.Length);
+                                                Send(udpClient, MyDataPacket);
                                                 finished = true;
                                                 break;
                                                 #endregion
