@@ -17,7 +17,7 @@ namespace lorbelio
         public string NextZNumber;
         public string LastZClosureNumber;
 
-        public Signature(string progressiveNumber, string dailySignNumber, string signDate, string signTime, string sign, string deviceSerialNumber, string nextZNumber, string lastZClosureNumber)
+        public Signature(string sign, string dailySignNumber, string progressiveNumber, string signDate, string signTime, string deviceSerialNumber, string nextZNumber, string lastZClosureNumber)
         {
             ProgressiveNumber = progressiveNumber;
             DailySignNumber = dailySignNumber;
