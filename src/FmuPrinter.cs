@@ -59,7 +59,8 @@ namespace lorbelio
             // non-null oObject.
             string sB = sCase == "$" || sCase == "ZR" ? oObject.ToString() : null;
             string sC = sCase == "GETF" || sCase == "GETZ" || sCase == "ReadZ" || sCase == "ReadF" ? oObject.ToString() : null;
-            string strDate = sCase == "DateTime" ? oObject.ToString() : null;
+            // DateTime sets the clock to oObject's "ddMMyy/HHmm", or reads it when oObject is null.
+            string strDate = sCase == "DateTime" && oObject != null ? oObject.ToString() : null;
             #region " Refeed Header and Set "
             // Every operation first performs a query and a sync, each advancing the sequence
             // number. Both loops only end on a valid reply, or by throwing "PD" on a timeout.
@@ -164,7 +165,8 @@ namespace lorbelio
                             case "DATETIME":
                                 oObject = null; ReplyDataPacket = null;
 
-                                if (SDNP_SEND_REQUEST(ref udpClient, SendCommand('T', new object[] { strDate }), ref ReplyDataPacket, ref oObject, 'T')) { Fetch_FSN(); }
+                                char cClock = strDate == null ? 't' : 'T';
+                                if (SDNP_SEND_REQUEST(ref udpClient, SendCommand(cClock, new object[] { strDate }), ref ReplyDataPacket, ref oObject, cClock)) { Fetch_FSN(); }
                                 else { oObject = null; return; }
                                 break;
                             #endregion
