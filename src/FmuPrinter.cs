@@ -585,7 +585,9 @@ namespace lorbelio
             IPEndPoint RemoteIpEndPoint = new IPEndPoint(IPAddress.Any, 0);
             var asyncResult = udpClient.BeginReceive(null, null);
             if (!asyncResult.AsyncWaitHandle.WaitOne(iTimeout, true)) { throw new Exception("PD"); }
-            return udpClient.EndReceive(asyncResult, ref RemoteIpEndPoint);
+            // A refused datagram (nothing listens at the device's address) is no answer either.
+            try { return udpClient.EndReceive(asyncResult, ref RemoteIpEndPoint); }
+            catch (SocketException) { throw new Exception("PD"); }
         }
 
         /// <summary>
