@@ -124,6 +124,9 @@ namespace lorbelio
             }
             catch (Exception ex)
             {
+                // The device could not be reached: a bad address, a port that will not open, a failed
+                // connect.
+                iErrCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
             }
             finally
             {
@@ -249,6 +252,7 @@ namespace lorbelio
                 }
                 catch (Exception ex)
                 {
+                    iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                 }
                 finally
                 {
@@ -335,6 +339,7 @@ namespace lorbelio
                 }
                 catch (Exception ex)
                 {
+                    iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                 }
                 finally
                 {
@@ -474,6 +479,7 @@ namespace lorbelio
             }
             catch (Exception ex)
             {
+                iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
             }
             finally
             {
@@ -547,6 +553,7 @@ namespace lorbelio
             }
             catch (Exception ex)
             {
+                iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
             }
             finally
             {
@@ -643,6 +650,7 @@ namespace lorbelio
                 }
                 catch (Exception ex)
                 {
+                    iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                 }
                 finally
                 {
@@ -714,6 +722,7 @@ namespace lorbelio
                         }
                         catch (Exception ex)
                         {
+                            iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                         }
                         finally
                         {
@@ -842,6 +851,7 @@ namespace lorbelio
                     }
                     catch (Exception ex)
                     {
+                        iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                     }
                     finally
                     {
@@ -944,8 +954,8 @@ namespace lorbelio
                     comDevice.ByteSize = 8;
                     comDevice.Open();
                     ret = ExecuteMCommand((object)comDevice, "M", ref iRetStatus, true);
-                    // iRetStatus must be non-null here. If it is null, the exception is swallowed
-                    // by the catch below and sMachineNo stays unchanged.
+                    // iRetStatus must be non-null here. If it is null, the catch below returns 3
+                    // and sMachineNo stays unchanged.
                     sMachineNo = iRetStatus.ToString();
                 }
                 else
@@ -959,6 +969,7 @@ namespace lorbelio
             }
             catch (Exception ex)
             {
+                iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
             }
             finally
             {

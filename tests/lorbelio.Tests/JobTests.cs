@@ -148,6 +148,14 @@ namespace lorbelio.Tests
             // Something listens and stays silent.
             using (new UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Parse(Address), FiscalDevice.Device.Port)))
                 Assert.Equal(3, Fsl.FSL_SignDocument(Dir, Address, Document, ref sign, ref aPath, ref bPath));
+            // The client cannot connect: "localhost" is no IP literal.
+            string machineNo = null;
+            Assert.Equal(3, Fsl.FSL_SignDocument(Dir, "localhost", Document, ref sign, ref aPath, ref bPath));
+            Assert.Equal(3, Fsl.FSL_Status("localhost", ref status1, ref status2));
+            Assert.Equal(3, Fsl.FSL_GetMachineNo("localhost", ref machineNo));
+            Assert.Equal(3, Fsl.FSL_Refeed(Dir, "localhost"));
+            Assert.Equal(3, Fsl.FSL_GetLostB(Dir, "localhost"));
+            Assert.Equal(3, Fsl.FSL_GetLostC(Dir, "localhost"));
         }
     }
 }
