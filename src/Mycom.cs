@@ -169,8 +169,8 @@ internal class Mycom
 			COMMTIMEOUTS ctoCommPort = new COMMTIMEOUTS();
 
 			// Share mode 0 opens the port exclusively, so a second open of the same port fails
-			// while this handle is held.
-			hComm =  CreateFile("COM" +  PortNum, GENERIC_READ | GENERIC_WRITE ,0 ,0 ,OPEN_EXISTING ,0 ,0);
+			// while this handle is held. The device namespace prefix lets COM10 and above open too.
+			hComm =  CreateFile(@"\\.\COM" +  PortNum, GENERIC_READ | GENERIC_WRITE ,0 ,0 ,OPEN_EXISTING ,0 ,0);
 
 			// Only the handle is checked; later Win32 calls in Open do not have their results
 			// checked.

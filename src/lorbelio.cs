@@ -105,9 +105,9 @@ namespace lorbelio
                     // 50 ms pause between releasing the probe port and reopening it through Mycom.
                     System.Threading.Thread.Sleep(50);
                     comDevice = new Mycom();
-                    // Only the character at index 3 is taken as the port number; for example,
-                    // "COM3" gives 3. Speed is fixed at 115200 baud with 8 data bits.
-                    comDevice.PortNum = int.Parse(sDevice[3].ToString());
+                    // The digits after "COM" are the port number; for example, "COM12" gives 12.
+                    // Speed is fixed at 115200 baud with 8 data bits.
+                    comDevice.PortNum = int.Parse(sDevice.Substring(3));
                     comDevice.BaudRate = 115200;
                     comDevice.ByteSize = 8;
                     comDevice.Open();
@@ -236,7 +236,7 @@ namespace lorbelio
 
                         System.Threading.Thread.Sleep(50);
                         comDevice = new Mycom();
-                        comDevice.PortNum = int.Parse(sDevice[3].ToString());
+                        comDevice.PortNum = int.Parse(sDevice.Substring(3));
                         comDevice.BaudRate = 115200;
                         comDevice.ByteSize = 8;
                         comDevice.Open();
@@ -323,7 +323,7 @@ namespace lorbelio
 
                         System.Threading.Thread.Sleep(50);
                         comDevice = new Mycom();
-                        comDevice.PortNum = int.Parse(sDevice[3].ToString());
+                        comDevice.PortNum = int.Parse(sDevice.Substring(3));
                         comDevice.BaudRate = 115200;
                         comDevice.ByteSize = 8;
                         comDevice.Open();
@@ -463,7 +463,7 @@ namespace lorbelio
 
                     System.Threading.Thread.Sleep(50);
                     comDevice = new Mycom();
-                    comDevice.PortNum = int.Parse(sDevice[3].ToString());
+                    comDevice.PortNum = int.Parse(sDevice.Substring(3));
                     comDevice.BaudRate = 115200;
                     comDevice.ByteSize = 8;
                     comDevice.Open();
@@ -537,7 +537,7 @@ namespace lorbelio
                     }
                     System.Threading.Thread.Sleep(50);
                     comDevice = new Mycom();
-                    comDevice.PortNum = int.Parse(sDevice[3].ToString());
+                    comDevice.PortNum = int.Parse(sDevice.Substring(3));
                     comDevice.BaudRate = 115200;
                     comDevice.ByteSize = 8;
                     comDevice.Open();
@@ -634,7 +634,7 @@ namespace lorbelio
 
                         System.Threading.Thread.Sleep(50);
                         comDevice = new Mycom();
-                        comDevice.PortNum = int.Parse(sDevice[3].ToString());
+                        comDevice.PortNum = int.Parse(sDevice.Substring(3));
                         comDevice.BaudRate = 115200;
                         comDevice.ByteSize = 8;
                         comDevice.Open();
@@ -706,7 +706,7 @@ namespace lorbelio
 
                                 System.Threading.Thread.Sleep(50);
                                 comDevice = new Mycom();
-                                comDevice.PortNum = int.Parse(sDevice[3].ToString());
+                                comDevice.PortNum = int.Parse(sDevice.Substring(3));
                                 comDevice.BaudRate = 115200;
                                 comDevice.ByteSize = 8;
                                 comDevice.Open();
@@ -835,7 +835,7 @@ namespace lorbelio
 
                             System.Threading.Thread.Sleep(50);
                             comDevice = new Mycom();
-                            comDevice.PortNum = int.Parse(sDevice[3].ToString());
+                            comDevice.PortNum = int.Parse(sDevice.Substring(3));
                             comDevice.BaudRate = 115200;
                             comDevice.ByteSize = 8;
                             comDevice.Open();
@@ -949,7 +949,7 @@ namespace lorbelio
 
                     System.Threading.Thread.Sleep(50);
                     comDevice = new Mycom();
-                    comDevice.PortNum = int.Parse(sDevice[3].ToString());
+                    comDevice.PortNum = int.Parse(sDevice.Substring(3));
                     comDevice.BaudRate = 115200;
                     comDevice.ByteSize = 8;
                     comDevice.Open();
