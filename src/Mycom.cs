@@ -54,20 +54,10 @@ internal class Mycom
 		{
 			public int DCBlength; 
 			public int BaudRate; 
-			public int fBinary; 
-			public int fParity; 
-			public int fOutxCtsFlow; 
-			public int fOutxDsrFlow; 
-			public int fDtrControl; 
-			public int fDsrSensitivity; 
-			public int fTXContinueOnXoff; 
-			public int fOutX; 
-			public int fInX; 
-			public int fErrorChar; 
-			public int fNull; 
-			public int fRtsControl; 
-			public int fAbortOnError; 
-			public int fDummy2; 
+			// Win32's bit fields fBinary, fParity, fOutxCtsFlow, fOutxDsrFlow, fDtrControl (2 bits),
+			// fDsrSensitivity, fTXContinueOnXoff, fOutX, fInX, fErrorChar, fNull, fRtsControl (2
+			// bits), fAbortOnError and fDummy2 (17 bits) share this one 32-bit field.
+			public int Flags; 
 			public ushort wReserved; 
 			public ushort XonLim; 
 			public ushort XoffLim; 
