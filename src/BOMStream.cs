@@ -24,12 +24,12 @@ namespace lorbelio
 		}
 
 		/// <summary>
-		/// Opens the file for the probe only; an exception from the probe leaves the stream
-		/// unclosed.
+		/// Opens the file for reading, for the probe only; an exception from the probe leaves the
+		/// stream unclosed.
 		/// </summary>
 		public static Encoding GetEncoding(string fileName,Encoding defaultEncoding)
 		{
-			System.IO.FileStream stream = new System.IO.FileStream(fileName,System.IO.FileMode.Open);
+			System.IO.FileStream stream = new System.IO.FileStream(fileName,System.IO.FileMode.Open,System.IO.FileAccess.Read);
 			Encoding encoding = GetEncoding(stream,defaultEncoding);
 			stream.Close();
 			return encoding;

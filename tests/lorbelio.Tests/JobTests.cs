@@ -38,7 +38,9 @@ namespace lorbelio.Tests
             Assert.Equal(sign, File.ReadAllText(bPath));
             // One '@' line a line of the file, control bytes left out.
             Assert.Contains("@/RECEIPT1\n@/TOTAL 12,50\n", DeviceLog.ToString().Replace("\r", ""));
-            Assert.Contains(" 0002 00000002 ", Sign());
+            // Another reader holds the file open and lets no one write it.
+            using (new FileStream(Document, FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Contains(" 0002 00000002 ", Sign());
         }
 
         [Fact]
