@@ -459,10 +459,11 @@ namespace lorbelio
                 #region " Error code check"
                 // "RR" means Check_Vaild has finished a refeed. A Z report is printed for the
                 // device's address, FirstRefeed is set back on, and the exception is not rethrown.
-                // oObject keeps whatever value it held.
+                // oObject comes back null, since the request that met the refeed was not carried out.
                 if (ex.Message.ToString().Trim() == "RR")
                 {
                     #region " Loop~Refeeding data "
+                    oObject = null;
                     Thread.Sleep(3000);
                     SysFun.PrintZReport(Fetch_DeviceAddress(udpClient));
                     FirstRefeed = true;

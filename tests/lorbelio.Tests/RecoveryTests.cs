@@ -8,7 +8,8 @@ namespace lorbelio.Tests
     {
         /// <summary>
         /// After a device reset the day's A files are signed again as returns, each B file gains
-        /// the new line, and a Z report closes the day; the sale that met the reset gives 4.
+        /// the new line, and a Z report closes the day; the sale that met the reset is not signed
+        /// and gives 1.
         /// </summary>
         [Theory]
         [InlineData(false)] // no closure yet: the device's clock gives the day
@@ -27,7 +28,7 @@ namespace lorbelio.Tests
             Device.Reset();
 
             string sign = null, aPath = null, bPath = null;
-            Assert.Equal(4, Fsl.FSL_SignDocument(Dir, Address, Document, ref sign, ref aPath, ref bPath));
+            Assert.Equal(1, Fsl.FSL_SignDocument(Dir, Address, Document, ref sign, ref aPath, ref bPath));
             foreach (string bFile in bFiles)
             {
                 string[] lines = File.ReadAllLines(Path.Combine(DayFolder, bFile)).Where(l => l.Length > 0).ToArray();
