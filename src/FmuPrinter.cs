@@ -1663,10 +1663,11 @@ namespace lorbelio
                 List<string> StringList = new List<string>();
                 if (Directory.Exists(Path1))
                 {
-                    // Matching files are <serial>*<closure>*_a.txt under the backup root, then the
-                    // serial folder, then the date folder. The same file found in several folders
-                    // is re-signed once for each match.
-                    foreach (string file in Directory.GetFiles(Path1, sSerial + "*" + strZZZZ + "*_a.txt"))
+                    // Matching files are <serial>, six date characters, <closure>, four number
+                    // characters, then _a.txt, under the backup root, then the serial folder, then
+                    // the date folder. The same file found in several folders is re-signed once for
+                    // each match.
+                    foreach (string file in Directory.GetFiles(Path1, sSerial + "??????" + strZZZZ + "????_a.txt"))
                     {
                         string stmpFileName = file;
                         StringList.Add(stmpFileName);
@@ -1674,7 +1675,7 @@ namespace lorbelio
                 }
                 if (Directory.Exists(Path2))
                 {
-                    foreach (string file in Directory.GetFiles(Path2, sSerial + "*" + strZZZZ + "*_a.txt"))
+                    foreach (string file in Directory.GetFiles(Path2, sSerial + "??????" + strZZZZ + "????_a.txt"))
                     {
                         string stmpFileName = file;
                         StringList.Add(stmpFileName);
@@ -1682,7 +1683,7 @@ namespace lorbelio
                 }
                 if (Directory.Exists(Path3))
                 {
-                    foreach (string file in Directory.GetFiles(Path3, sSerial + "*" + strZZZZ + "*_a.txt"))
+                    foreach (string file in Directory.GetFiles(Path3, sSerial + "??????" + strZZZZ + "????_a.txt"))
                     {
                         string stmpFileName = file;
                         StringList.Add(stmpFileName);

@@ -18,6 +18,9 @@ namespace lorbelio.Tests
         {
             if (closureFirst)
             {
+                // The closed period's second file, ...00010002_a.txt, holds the next Z number
+                // 0002 as its daily number: it is not the current period's.
+                Sign();
                 Sign();
                 Assert.Equal(0, Fsl.FSL_IssueZreport(Dir, Address));
             }
