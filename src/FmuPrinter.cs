@@ -746,11 +746,10 @@ namespace lorbelio
                                 // printed.
                                 if (string.Compare(ex.Message.ToString().Trim(), "RR") == 0) throw new Exception("RR");
                                 // While SysFun.GbAllTheZ is set, a code containing "15" or "1F"
-                                // anywhere in the exception text counts as a plain failure rather
-                                // than an error. The test is a substring search over the whole
-                                // exception string, not a comparison of the code alone.
-                                if (SysFun.GbAllTheZ && ex.ToString().IndexOf("15") >= 0) return false;
-                                if (SysFun.GbAllTheZ && ex.ToString().IndexOf("1F") >= 0) return false;
+                                // in the exception's message counts as a plain failure rather
+                                // than an error. The stack trace is not searched.
+                                if (SysFun.GbAllTheZ && ex.Message.IndexOf("15") >= 0) return false;
+                                if (SysFun.GbAllTheZ && ex.Message.IndexOf("1F") >= 0) return false;
                                 throw new Exception(ex.Message);
                             }
                             return true;
