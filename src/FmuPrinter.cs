@@ -768,13 +768,14 @@ namespace lorbelio
                 {
                     // After a sequence mismatch, the counter restarts at 100 and the device is
                     // synced until it answers validly. The command is then retried within the same
-                    // seven-attempt budget. On the seventh attempt the loop falls through to
-                    // break, and the method returns true with no parsed reply.
+                    // seven-attempt budget. On the seventh attempt the method returns false, as
+                    // after seven invalid replies.
                     if (ex.Message.ToString() == "REST")
                     {
                         this.FSNNumber = 100;
                         while (true) if (SDNP_SYNC(ref udpClient)) { Fetch_FSN(); break; }
                         if (count < 7) continue;
+                        return false;
                     }
                     else
                         throw new Exception(ex.Message);
