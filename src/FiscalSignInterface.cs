@@ -30,7 +30,7 @@ namespace lorbelio
         public string HeaderFont6;
         public string HeaderInfo6;
 
-        public int HeaderWritenCount;
+        public int HeaderWrittenCount;
         public int HeaderRemainingCount;
     }
 
@@ -41,7 +41,7 @@ namespace lorbelio
     {
         public string TotalProgressiveNumber;
         public string DailyNumber;
-        public string IssuingdDate;
+        public string IssuingDate;
         public string IssuingTime;
         public string LastSign;
     }
@@ -52,9 +52,9 @@ namespace lorbelio
     {
         public string LastZClosureNumber;
         public string TotalProgressiveNumberOfSignatures;
-        public string DialyNumberOfSignatures;
+        public string DailyNumberOfSignatures;
         public string CurrentSignatureBlockCount;
-        public string RemainingDialySignatures;
+        public string RemainingDailySignatures;
     }
     /// <summary>
     /// Settings for finding total and GST amounts in a document; each length applies only when its

@@ -79,7 +79,7 @@ namespace lorbelio
                         break;
                     default:
                         #region " M Command "
-                        bool bDialyZReport = true;
+                        bool bDailyZReport = true;
                         // The serial-number request 'a' runs before every command except STATUS.
                         // Its reply also sets gbSignHasTotalGst, which decides how '}' encodes the
                         // end of a sign block. Case "M" stops here, leaving the serial number in
@@ -193,9 +193,9 @@ namespace lorbelio
                                     // later summary request.
                                     SummaryStatusInfo mySSI = (SummaryStatusInfo)oObject;
                                     sReport = "LastZClosureNumber:" + mySSI.LastZClosureNumber + "\n\r" +
-                                              "DialyNumberOfSignatures:" + mySSI.DialyNumberOfSignatures + "\n\r" +
+                                              "DailyNumberOfSignatures:" + mySSI.DailyNumberOfSignatures + "\n\r" +
                                               "CurrentSignatureBlockCount:" + mySSI.CurrentSignatureBlockCount + "\n\r" +
-                                              "RemainingDialySignatures:" + mySSI.RemainingDialySignatures + "\n\r" +
+                                              "RemainingDailySignatures:" + mySSI.RemainingDailySignatures + "\n\r" +
                                               "TotalProgressiveNumberOfSignatures" + mySSI.TotalProgressiveNumberOfSignatures + "\n\r";
                                 }
                                 else
@@ -266,7 +266,7 @@ namespace lorbelio
                                 break;
 
                             // A return follows the sale flow but begins block type "1" and skips
-                            // the extra summary and clock reads. The refeed in Check_Vaild replays
+                            // the extra summary and clock reads. The refeed in Check_Valid replays
                             // backed-up receipts through this case.
                             case "R":
                                 oObject = null;
@@ -346,7 +346,7 @@ namespace lorbelio
                                 if (SDNP_SEND_REQUEST(ref udpClient, SendCommand('Z', null), ref ReplyDataPacket, ref oObject, 'Z')) { Fetch_FSN(); } else { oObject = null; return; }
                                 if (SDNP_SEND_REQUEST(ref udpClient, SendCommand('t', null), ref ReplyDataPacket, ref oObject, 't')) { Fetch_FSN(); } else { oObject = null; return; }
 
-                                bDialyZReport = false;
+                                bDailyZReport = false;
                                 if (SDNP_SEND_REQUEST(ref udpClient, SendCommand('Z', null), ref ReplyDataPacket, ref oObject, 'Z'))
                                 {
                                     Fetch_FSN();
@@ -356,7 +356,7 @@ namespace lorbelio
                                     // confirm the daily report. The dialog defaults to Cancel, and
                                     // choosing Cancel ends the operation with a null oObject.
                                     // int.Parse throws if the field is not numeric.
-                                    if (FirstRefeed && int.Parse(mySSI.DialyNumberOfSignatures) == 0)
+                                    if (FirstRefeed && int.Parse(mySSI.DailyNumberOfSignatures) == 0)
                                     {
                                         if (MessageBox.Show(mylanguage.GetString("ZReportInfo")
                                             , "",
@@ -364,12 +364,12 @@ namespace lorbelio
                                             MessageBoxIcon.Information,
                                             MessageBoxDefaultButton.Button2)
                                             == DialogResult.OK)
-                                            bDialyZReport = true;
+                                            bDailyZReport = true;
                                         else
                                         { oObject = null; return; }
                                     }
-                                    else if (int.Parse(mySSI.DialyNumberOfSignatures) == 0)
-                                        bDialyZReport = true;
+                                    else if (int.Parse(mySSI.DailyNumberOfSignatures) == 0)
+                                        bDailyZReport = true;
                                 }
                                 else
                                 {
@@ -379,7 +379,7 @@ namespace lorbelio
 
                                 // Only the daily path adds an extra sync before the serial and
                                 // summary requests.
-                                if (bDialyZReport)
+                                if (bDailyZReport)
                                     while (true) if (SDNP_SYNC(ref udpClient)) { Fetch_FSN(); break; }
 
                                 if (SDNP_SEND_REQUEST(ref udpClient, SendCommand('a', null), ref ReplyDataPacket, ref oObject, 'a')) { Fetch_FSN(); }
@@ -389,7 +389,7 @@ namespace lorbelio
 
                                 // On the non-daily path, '$' with byte 0x30 is sent before the
                                 // report command.
-                                if (!bDialyZReport)
+                                if (!bDailyZReport)
                                 {
                                     if (SDNP_SEND_REQUEST(ref udpClient, SendCommand('$', new object[] { 0x30 }), ref ReplyDataPacket, ref oObject, '$')) { Fetch_FSN(); }
                                     else { oObject = null; return; }
@@ -457,7 +457,7 @@ namespace lorbelio
             catch (Exception ex)
             {
                 #region " Error code check"
-                // "RR" means Check_Vaild has finished a refeed. A Z report is printed for the
+                // "RR" means Check_Valid has finished a refeed. A Z report is printed for the
                 // device's address, FirstRefeed is set back on, and the exception is not rethrown.
                 // oObject comes back null, since the request that met the refeed was not carried out.
                 if (ex.Message.ToString().Trim() == "RR")
@@ -520,7 +520,7 @@ namespace lorbelio
         /// </summary>
         bool SDNP_QUERY(ref UdpClient udpClient)
         {
-            byte[] SendDataPacket = Fetc_SendHeaderInfo(0, this.FSNNumber, null);
+            byte[] SendDataPacket = Fetch_SendHeaderInfo(0, this.FSNNumber, null);
             Send(udpClient, SendDataPacket);
 
             byte[] ReplyDataPacket = null;
@@ -540,7 +540,7 @@ namespace lorbelio
         /// </summary>
         bool SDNP_SYNC(ref UdpClient udpClient)
         {
-            byte[] SendDataPacket = Fetc_SendHeaderInfo(1, this.FSNNumber, null);
+            byte[] SendDataPacket = Fetch_SendHeaderInfo(1, this.FSNNumber, null);
             Send(udpClient, SendDataPacket);
 
             byte[] ReplyDataPacket = null;
@@ -612,7 +612,7 @@ namespace lorbelio
             while (true)
             {
                 count++;
-                byte[] SendDataPacket = Fetc_SendHeaderInfo(2, this.FSNNumber, RequestDataPacket);
+                byte[] SendDataPacket = Fetch_SendHeaderInfo(2, this.FSNNumber, RequestDataPacket);
                 // The datagram is the 12-byte header followed directly by the request payload. The
                 // header's length and checksum fields describe that payload alone.
                 byte[] MyDataPacket = new byte[SendDataPacket.Length + RequestDataPacket.Length];
@@ -694,9 +694,9 @@ namespace lorbelio
                                             // and characters 12-15 are a decimal message number.
                                             // Convert.ToInt32 throws if those four characters are
                                             // not digits.
-                                            string sCommad = mystring.Substring(0, 16);
-                                            int msgNumber = Convert.ToInt32(sCommad.Substring(12, 4));
-                                            string sContent = sCommad.Substring(4, 8);
+                                            string sPacketHeader = mystring.Substring(0, 16);
+                                            int msgNumber = Convert.ToInt32(sPacketHeader.Substring(12, 4));
+                                            string sContent = sPacketHeader.Substring(4, 8);
                                             // A nonzero message number means more packets follow.
                                             // The acknowledgement is only prepared here, and the
                                             // outer loop sends it. A zero message number marks the
@@ -741,7 +741,7 @@ namespace lorbelio
                                 // Error code "11" is treated as success for every command.
                                 string strErrorMessage = "11";
                                 if (string.Compare(ex.Message.ToString().Trim(), strErrorMessage) == 0) return true;
-                                // "RR" comes from the refeed run in Check_Vaild and must reach
+                                // "RR" comes from the refeed run in Check_Valid and must reach
                                 // SDNP_REQUEST unchanged, because that is where the Z report is
                                 // printed.
                                 if (string.Compare(ex.Message.ToString().Trim(), "RR") == 0) throw new Exception("RR");
@@ -834,9 +834,9 @@ namespace lorbelio
                 case 'Z': RequestDataPacket = Get_SummaryStatusInfoCommand(); break;    //Summary Status Info.
                 // 'a' falls through to the 's' builder, so both send the serial-number request.
                 case 'a':
-                case 's': RequestDataPacket = Get_DevivceSerialNumberCommand(); break;  //Device Serial Number
+                case 's': RequestDataPacket = Get_DeviceSerialNumberCommand(); break;  //Device Serial Number
                 case 'b': break;
-                case 'c': RequestDataPacket = Get_VerfiyDevice(aObject); break;
+                case 'c': RequestDataPacket = Get_VerifyDevice(aObject); break;
                 case 'f': RequestDataPacket = Get_FiscalDToDReportCommand(aObject[0]); break; 
                 case 'g': break;
                 case 'h': RequestDataPacket = Get_HeaderInfoCommand(); break; 
@@ -1031,7 +1031,7 @@ namespace lorbelio
 
         #region " Get Function Commands"
         byte[] Get_ReadDateTimeCommand() { byte[] Temp = new byte[] { (byte)'t' }; return Temp; }
-        byte[] Get_DevivceSerialNumberCommand() { byte[] Temp = new byte[] { (byte)'a' }; return Temp; }
+        byte[] Get_DeviceSerialNumberCommand() { byte[] Temp = new byte[] { (byte)'a' }; return Temp; }
         byte[] Get_ReadDeviceStatusCommand() { byte[] Temp = new byte[] { (byte)'?' }; return Temp; }
         #endregion
 
@@ -1172,7 +1172,7 @@ namespace lorbelio
             byte[] MyCommandDataPacket = myCommandDataPacket.ToArray();
             return MyCommandDataPacket;
         }
-        byte[] Get_VerfiyDevice(object[] aObject)
+        byte[] Get_VerifyDevice(object[] aObject)
         {
             List<byte> myCommandDataPacket = new List<byte>();
             myCommandDataPacket.Add((byte)'c');
@@ -1213,7 +1213,7 @@ namespace lorbelio
                 case 'Z': oReturn = Get_SummaryStatusInfo(ReplyDataPacket); break;
                 case 'a': oReturn = Get_DeviceSerialNumber(ref udpClient, ReplyDataPacket); break;
                 case 'b': break;
-                case 'c': oReturn = Get_VerfiyDeviceValue(ref udpClient, ReplyDataPacket); break;
+                case 'c': oReturn = Get_VerifyDeviceValue(ref udpClient, ReplyDataPacket); break;
                 case 'f': oReturn = Get_HeadInfoStatus(ReplyDataPacket); break; //FiscalDToDReport-->Status Only
                 case 'g': break;
                 case 'h': oReturn = Get_HeaderInfo(ReplyDataPacket); break; //Header Info
@@ -1231,9 +1231,9 @@ namespace lorbelio
                 case 'x': oReturn = Get_XZReport(ref udpClient, ReplyDataPacket); break;
                 case 'y': break;
                 case 'z': oReturn = Get_HeadInfoStatus(ReplyDataPacket); break; //FiscalZToZReport-->Status Only
-                case '{': oReturn = Get_BeginSignBlockViald(ref udpClient, ReplyDataPacket); break;
+                case '{': oReturn = Get_BeginSignBlockValid(ref udpClient, ReplyDataPacket); break;
                 case '|': break;
-                case '@': oReturn = Get_SignTextBlockVaild(ref udpClient, ReplyDataPacket); break; // Sign text line in a sign block
+                case '@': oReturn = Get_SignTextBlockValid(ref udpClient, ReplyDataPacket); break; // Sign text line in a sign block
                 case '}': oReturn = Get_EndSignBlock(ref udpClient, ReplyDataPacket); break; // End Sign Block
                 case '^': oReturn = Get_AbortSignBlock(ref udpClient, ReplyDataPacket); break;  // Request Abort Sign Block
                 case 'R': oReturn = Get_ReadClosureData(ref udpClient, ReplyDataPacket); break;
@@ -1243,7 +1243,7 @@ namespace lorbelio
         #endregion
 
         #region " SIGN Data "
-        string Get_VerfiyDeviceValue(ref UdpClient udpClient, byte[] receiveData)
+        string Get_VerifyDeviceValue(ref UdpClient udpClient, byte[] receiveData)
         {
             string st_Message = System.Text.Encoding.Default.GetString(receiveData);
             string[] split_string = st_Message.Split('/');
@@ -1306,12 +1306,12 @@ namespace lorbelio
         /// </summary>
         string Get_FMUVersion(ref UdpClient udpClient, byte[] receiveData)
         {
-            string myRecevied;
+            string myReceived;
             #region " Receiving data validation "
             try
             {
-                myRecevied = null;
-                Check_Vaild(ref udpClient, receiveData, ref myRecevied);
+                myReceived = null;
+                Check_Valid(ref udpClient, receiveData, ref myReceived);
             }
             catch (Exception e)
             {
@@ -1332,18 +1332,18 @@ namespace lorbelio
             return sVersion;
         }
         /// <summary>
-        /// The refeed check in Check_Vaild is skipped while GbFirstExecute is true. Field 4
+        /// The refeed check in Check_Valid is skipped while GbFirstExecute is true. Field 4
         /// switches the total/GST suffix of '}': an empty value or "0" turns it off, and anything
         /// else turns it on. Fewer than five fields throws IndexOutOfRangeException.
         /// </summary>
         string Get_DeviceSerialNumber(ref UdpClient udpClient, byte[] receiveData)
         {
-            string myRecevied;
+            string myReceived;
             try
             {
-                myRecevied = null;
+                myReceived = null;
             if (this.GbFirstExecute == false)
-                Check_Vaild(ref udpClient, receiveData, ref myRecevied);
+                Check_Valid(ref udpClient, receiveData, ref myReceived);
             }
             catch (Exception e)
             {
@@ -1386,7 +1386,7 @@ namespace lorbelio
                 HeaderFont6 = split_string[13],
                 HeaderInfo6 = split_string[14].Replace((char)0x80, '/'),
 
-                HeaderWritenCount = int.Parse(split_string[15]),
+                HeaderWrittenCount = int.Parse(split_string[15]),
                 HeaderRemainingCount = int.Parse(split_string[16])
             };
         }
@@ -1405,9 +1405,9 @@ namespace lorbelio
             {
                 LastZClosureNumber = split_string[3],
                 TotalProgressiveNumberOfSignatures = split_string[4],
-                DialyNumberOfSignatures = split_string[5],
+                DailyNumberOfSignatures = split_string[5],
                 CurrentSignatureBlockCount = split_string[6],
-                RemainingDialySignatures = split_string[7]
+                RemainingDailySignatures = split_string[7]
             };
         }
         /// <summary>
@@ -1426,24 +1426,24 @@ namespace lorbelio
         #endregion
 
         #region " Godspeed method for all the sections "
-        bool Get_BeginSignBlockViald(ref UdpClient udpClient, byte[] receiveData)
+        bool Get_BeginSignBlockValid(ref UdpClient udpClient, byte[] receiveData)
         {
             try
             {
                 string myReceived = null;
-                return Check_Vaild(ref udpClient, receiveData, ref myReceived);
+                return Check_Valid(ref udpClient, receiveData, ref myReceived);
             }
             catch (Exception e)
             {
                 throw new Exception(e.Message);
             }
         }
-        bool Get_SignTextBlockVaild(ref UdpClient udpClient, byte[] receiveData)
+        bool Get_SignTextBlockValid(ref UdpClient udpClient, byte[] receiveData)
         {
             try
             {
                 string myReceived = null;
-                return Check_Vaild(ref udpClient, receiveData, ref myReceived);
+                return Check_Valid(ref udpClient, receiveData, ref myReceived);
             }
             catch (Exception e)
             {
@@ -1452,7 +1452,7 @@ namespace lorbelio
         }
         /// <summary>
         /// Signature replies carry fields 3-9: sign, daily number, progressive number, date, time,
-        /// serial and one more field. An empty Signature is returned only if Check_Vaild returns
+        /// serial and one more field. An empty Signature is returned only if Check_Valid returns
         /// false, which its shown code never does.
         /// </summary>
         Signature Get_EndSignBlock(ref UdpClient udpClient, byte[] receiveData)
@@ -1460,7 +1460,7 @@ namespace lorbelio
             try
             {
                 string myReceived = null;
-                if (Check_Vaild(ref udpClient, receiveData, ref myReceived))
+                if (Check_Valid(ref udpClient, receiveData, ref myReceived))
                 {
                     string[] split_string = myReceived.Split('/');
                     string st_Sign = split_string[3];
@@ -1485,7 +1485,7 @@ namespace lorbelio
             try
             {
                 string myReceived = null;
-                if (Check_Vaild(ref udpClient, receiveData, ref myReceived))
+                if (Check_Valid(ref udpClient, receiveData, ref myReceived))
                 {
                     string[] split_string = myReceived.Split('/');
                     string st_Sign = split_string[3];
@@ -1510,7 +1510,7 @@ namespace lorbelio
             try
             {
                 string myReceived = null;
-                if (Check_Vaild(ref udpClient, receiveData, ref myReceived))
+                if (Check_Valid(ref udpClient, receiveData, ref myReceived))
                 {
                     string[] split_string = myReceived.Split('/');
                     string st_Sign = split_string[3];
@@ -1535,7 +1535,7 @@ namespace lorbelio
             try
             {
                 string myReceived = null;
-                return Check_Vaild(ref udpClient, receiveData, ref myReceived);
+                return Check_Valid(ref udpClient, receiveData, ref myReceived);
             }
             catch (Exception e)
             {
@@ -1547,7 +1547,7 @@ namespace lorbelio
             try
             {
                 string myReceived = null;
-                if (Check_Vaild(ref udpClient, receiveData, ref myReceived))
+                if (Check_Valid(ref udpClient, receiveData, ref myReceived))
                 {
                     string[] split_string = myReceived.Split('/');
                     string st_Sign = split_string[3];
@@ -1568,7 +1568,7 @@ namespace lorbelio
             }
         }
         //last data processing and error checking
-        bool Check_Vaild(ref UdpClient udpClient, byte[] receiveData, ref string sNote)
+        bool Check_Valid(ref UdpClient udpClient, byte[] receiveData, ref string sNote)
         {
             sNote = System.Text.Encoding.Default.GetString(receiveData);
             string[] split_string = sNote.Split('/');
@@ -1907,7 +1907,7 @@ namespace lorbelio
         /// 6-7 hold the payload length, low byte first. Bytes 8-9 hold the payload checksum. Bytes
         /// 10-11 hold a checksum over bytes 0-9.
         /// </summary>
-        byte[] Fetc_SendHeaderInfo(int iStatus, int iNumber, byte[] dataArray)
+        byte[] Fetch_SendHeaderInfo(int iStatus, int iNumber, byte[] dataArray)
         {
             byte[] mybytes = new byte[12];
 

@@ -187,7 +187,7 @@ namespace lorbelio
             FontBoxes[3].Text = h.HeaderFont4; HeaderBoxes[3].Text = h.HeaderInfo4;
             FontBoxes[4].Text = h.HeaderFont5; HeaderBoxes[4].Text = h.HeaderInfo5;
             FontBoxes[5].Text = h.HeaderFont6; HeaderBoxes[5].Text = h.HeaderInfo6;
-            WrittenLabel.Text = mylanguage.GetString("HeaderWritten") + " " + h.HeaderWritenCount;
+            WrittenLabel.Text = mylanguage.GetString("HeaderWritten") + " " + h.HeaderWrittenCount;
             RemainingLabel.Text = mylanguage.GetString("HeaderRemaining") + " " + h.HeaderRemainingCount;
         }
 

@@ -1095,7 +1095,7 @@ namespace lorbelio
         /// <summary>
         /// 执行M
         /// </summary>
-        private short ExecuteMCommand(object oDevice, string sABCDirectory, string sCommand, string sNote, Encoding sEncoding, ref string sSign, ref string sAFIlePath, ref string sBFilePath)
+        private short ExecuteMCommand(object oDevice, string sABCDirectory, string sCommand, string sNote, Encoding sEncoding, ref string sSign, ref string sAFilePath, ref string sBFilePath)
         {
             #region 参数初始化
             short iErrorCode = Get_ErrorCode(ErrorInfo.ERR_SUCCESS);
@@ -1141,7 +1141,7 @@ namespace lorbelio
                 {
                     // Any exception while saving the A and B files returns 2. sSign is already set
                     // at this point.
-                    SysFun.Save_ABFile(sSignatureInfo, sABCDirectory, sEncoding, sNote, ref  sAFIlePath, ref  sBFilePath);
+                    SysFun.Save_ABFile(sSignatureInfo, sABCDirectory, sEncoding, sNote, ref  sAFilePath, ref  sBFilePath);
                 }
                 catch
                 {
