@@ -675,7 +675,7 @@ namespace lorbelio
                                             string mystring = "";
                                             for (int i = 0; i < receiveData.Length; i++)
                                             {
-                                                mystring += SysFun.Get_XL(receiveData[i]).ToString();
+                                                mystring += SysFun.Get_GreekChar(receiveData[i]).ToString();
                                             }
                                             // Packets shorter than the 16-character header are
                                             // ignored and the wait starts again.
@@ -937,7 +937,7 @@ namespace lorbelio
             char[] cValue = sData.ToCharArray();
             for (int i = 0; i < cValue.Length; i++)
             {
-                myCommandDataPacket.Add(SysFun.Fetch_XL(cValue[i]));
+                myCommandDataPacket.Add(SysFun.Fetch_GreekByte(cValue[i]));
             }
             return myCommandDataPacket.ToArray();
         }
@@ -1320,7 +1320,7 @@ namespace lorbelio
             #endregion
 
             string mystring = "";
-            for (int i = 0; i < receiveData.Length; i++) { mystring += SysFun.Get_XL(receiveData[i]).ToString(); }
+            for (int i = 0; i < receiveData.Length; i++) { mystring += SysFun.Get_GreekChar(receiveData[i]).ToString(); }
             string[] split_string = mystring.Split('/');
             string st_Message1 = SysFun.GetErrorCode(split_string[0]);
             if (!string.IsNullOrEmpty(st_Message1)) { throw new Exception(st_Message1); }
@@ -1351,7 +1351,7 @@ namespace lorbelio
             }
 
             string mystring = "";
-            for (int i = 0; i < receiveData.Length; i++) { mystring += SysFun.Get_XL(receiveData[i]).ToString(); }
+            for (int i = 0; i < receiveData.Length; i++) { mystring += SysFun.Get_GreekChar(receiveData[i]).ToString(); }
             string[] split_string = mystring.Split('/');
             string st_Message1 = SysFun.GetErrorCode(split_string[0]);
             if (!string.IsNullOrEmpty(st_Message1)) { throw new Exception(st_Message1); }
@@ -1365,7 +1365,7 @@ namespace lorbelio
         myHeaderInfo Get_HeaderInfo(byte[] receiveData)
         {
             string mystring = "";
-            for (int i = 0; i < receiveData.Length; i++) { mystring += SysFun.Get_XL(receiveData[i]).ToString(); }
+            for (int i = 0; i < receiveData.Length; i++) { mystring += SysFun.Get_GreekChar(receiveData[i]).ToString(); }
             string[] split_string = mystring.Split('/');
             string st_Message1 = SysFun.GetErrorCode(split_string[0]);
             if (!string.IsNullOrEmpty(st_Message1)) { throw new Exception(st_Message1); }
@@ -1580,18 +1580,18 @@ namespace lorbelio
                 // this same method, and with the flag still set each reply with bit 3 would start
                 // another refeed.
                 this.FirstRefeed = false;
-                object oSerial = null;
-                SDNP_REQUEST(udpClient, "M", ref oSerial, true);
+                object oReply = null;
+                SDNP_REQUEST(udpClient, "M", ref oReply, true);
                 string sSerial;
-                if (oSerial != null) sSerial = oSerial.ToString();
+                if (oReply != null) sSerial = oReply.ToString();
                 else { throw new Exception("Refeed failure"); }
                 #endregion
 
                 #region " Fetch Refeed Date "
-                oSerial = null;
-                SDNP_REQUEST(udpClient, "ZZ", ref oSerial, true); ;
+                oReply = null;
+                SDNP_REQUEST(udpClient, "ZZ", ref oReply, true); ;
                 SummaryStatusInfo SummaryStatusInfo;
-                if (oSerial != null) SummaryStatusInfo = (SummaryStatusInfo)oSerial;
+                if (oReply != null) SummaryStatusInfo = (SummaryStatusInfo)oReply;
                 else { throw new Exception("Refeed failure"); }
                 #endregion
 
@@ -1602,17 +1602,17 @@ namespace lorbelio
                 Signature mySign;
                 if (LZCN == 0)
                 {
-                    oSerial = null;
-                    SDNP_REQUEST(udpClient, "DateTime", ref oSerial, true);
-                    if (oSerial != null) mySign = new Signature() { SignDate = oSerial.ToString() };
+                    oReply = null;
+                    SDNP_REQUEST(udpClient, "DateTime", ref oReply, true);
+                    if (oReply != null) mySign = new Signature() { SignDate = oReply.ToString() };
                     else { throw new Exception("Refeed failure"); }
                 }
                 else
                 {
-                    oSerial = null;
-                    oSerial = LZCN.ToString();
-                    SDNP_REQUEST(udpClient, "ZR", ref oSerial, true);
-                    if (oSerial != null) mySign = (Signature)oSerial;
+                    oReply = null;
+                    oReply = LZCN.ToString();
+                    SDNP_REQUEST(udpClient, "ZR", ref oReply, true);
+                    if (oReply != null) mySign = (Signature)oReply;
                     else { throw new Exception("Refeed failure"); }
                 }
                 #endregion
@@ -1660,7 +1660,7 @@ namespace lorbelio
                 }
 
                 List<string> RESULTList = new List<string>();
-                List<string> StringList = new List<string>();
+                List<string> AFileList = new List<string>();
                 if (Directory.Exists(Path1))
                 {
                     // Matching files are <serial>, six date characters, <closure>, four number
@@ -1670,7 +1670,7 @@ namespace lorbelio
                     foreach (string file in Directory.GetFiles(Path1, sSerial + "??????" + strZZZZ + "????_a.txt"))
                     {
                         string stmpFileName = file;
-                        StringList.Add(stmpFileName);
+                        AFileList.Add(stmpFileName);
                     }
                 }
                 if (Directory.Exists(Path2))
@@ -1678,7 +1678,7 @@ namespace lorbelio
                     foreach (string file in Directory.GetFiles(Path2, sSerial + "??????" + strZZZZ + "????_a.txt"))
                     {
                         string stmpFileName = file;
-                        StringList.Add(stmpFileName);
+                        AFileList.Add(stmpFileName);
                     }
                 }
                 if (Directory.Exists(Path3))
@@ -1686,28 +1686,27 @@ namespace lorbelio
                     foreach (string file in Directory.GetFiles(Path3, sSerial + "??????" + strZZZZ + "????_a.txt"))
                     {
                         string stmpFileName = file;
-                        StringList.Add(stmpFileName);
+                        AFileList.Add(stmpFileName);
                     }
                 }
 
-                foreach (string split in StringList)
+                foreach (string aFile in AFileList)
                 {
-                    string datetimeA = split;
                     object spOut = null;
-                    spOut = System.IO.File.ReadAllText(datetimeA, SysFun.getEncoding());
+                    spOut = System.IO.File.ReadAllText(aFile, SysFun.GetEncoding());
                     // Each backup is re-signed as a return. A failed signing leaves spOut null,
                     // and that file is skipped without stopping the rest.
                     SDNP_REQUEST(udpClient, "R", ref spOut, true);
                     if (spOut != null)
                     {
-                        string datetimeB = datetimeA.Replace("_a.txt", "_b.txt");
+                        string bFile = aFile.Replace("_a.txt", "_b.txt");
                         // The signature line is appended to the matching _b file. If that file is
                         // missing, it is created with a marker first line. The date is rewritten
                         // as yyMMdd followed by the first four characters of the time.
-                        if (File.Exists(datetimeB))
+                        if (File.Exists(bFile))
                         {
                             mySign = (Signature)spOut;
-                            StreamWriter stream = new StreamWriter(datetimeB, true);
+                            StreamWriter stream = new StreamWriter(bFile, true);
 
                             stream.WriteLine("\r\n" + mySign.Sign + " " + SysFun.Fetch_FormatString(mySign.DailySignNumber, 4) + " " + SysFun.Fetch_FormatString(mySign.ProgressiveNumber, 8) + " "
                             + mySign.SignDate.Substring(4, 2) + mySign.SignDate.Substring(2, 2) + mySign.SignDate.Substring(0, 2) + mySign.SignTime.Substring(0, 4) + " " + mySign.DeviceSerialNumber);
@@ -1716,13 +1715,13 @@ namespace lorbelio
                         else
                         {
                             mySign = (Signature)spOut;
-                            StreamWriter fs = File.CreateText(datetimeB);
+                            StreamWriter fs = File.CreateText(bFile);
                             fs.WriteLine("*ΤΟ _b ΑΡΧΕΙΟ ΔΕΝ ΥΠΑΡΧΕΙ*");
                             fs.WriteLine(mySign.Sign + " " + SysFun.Fetch_FormatString(mySign.DailySignNumber, 4) + " " + SysFun.Fetch_FormatString(mySign.ProgressiveNumber, 8) + " " +
                             mySign.SignDate.Substring(4, 2) + mySign.SignDate.Substring(2, 2) + mySign.SignDate.Substring(0, 2) + mySign.SignTime.Substring(0, 4) + " " + mySign.DeviceSerialNumber);
                             fs.Close(); fs.Dispose();
                         }
-                        RESULTList.Add(datetimeB);
+                        RESULTList.Add(bFile);
                     }
                 }
                 #endregion

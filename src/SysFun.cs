@@ -49,7 +49,7 @@ namespace lorbelio
             return BOMStream.GetEncoding(path);
         }
 
-        public static Encoding getEncoding()
+        public static Encoding GetEncoding()
         {
             return Encoding.Default;
         }
@@ -73,12 +73,12 @@ namespace lorbelio
             return b >= 0x20;
         }
 
-        public static char Get_XL(byte b)
+        public static char Get_GreekChar(byte b)
         {
             return b == 0x80 ? (char)0x80 : Greek.GetChars(new byte[] { b })[0];
         }
 
-        public static byte Fetch_XL(char c)
+        public static byte Fetch_GreekByte(char c)
         {
             return c == (char)0x80 ? (byte)0x80 : Greek.GetBytes(new char[] { c })[0];
         }

@@ -201,11 +201,11 @@ namespace lorbelio
 
             List<Signature> listLostedB = new List<Signature>();
             List<int> listIndex = new List<int>();
-            //get z num=============================================
+            //get the day's signature count===============================
             SysFun.BackupPosition1 = sABCDirectory;
             // GbAllTheZ is set to true around the "$" query and reset to false afterwards.
             SysFun.GbAllTheZ = true;
-            int iZnum = 0;
+            int iSignCount = 0;
             // Runs exactly once. It sends "$" with index "1", and the reply's DailySignNumber
             // gives the number of signatures to fetch.
             for (int i = 1; i <= 1; i++)
@@ -285,17 +285,17 @@ namespace lorbelio
                     // reply object.
                     if (saCommandAckMet.Trim().Length == 0)
                     {
-                        iZnum = Convert.ToInt32(((Signature)ssig).DailySignNumber);
+                        iSignCount = Convert.ToInt32(((Signature)ssig).DailySignNumber);
                     }
                 }
             }
             SysFun.GbAllTheZ = false;
             //===============================================
-            if (iZnum == 0) return iErrorCode;
+            if (iSignCount == 0) return iErrorCode;
 
-            // One request per index from 1 to iZnum. listIndex and listLostedB stay aligned
+            // One request per index from 1 to iSignCount. listIndex and listLostedB stay aligned
             // position by position, so listIndex[j] is the index of listLostedB[j].
-            for (int i = 1; i <= iZnum; i++)
+            for (int i = 1; i <= iSignCount; i++)
             {
                 FmuPrinter printObj = new FmuPrinter();
                 object ssig = i.ToString();
@@ -374,7 +374,7 @@ namespace lorbelio
             }
             // Files are written only when every index returned a signature. A partial set writes
             // nothing and still returns the current code.
-            if (iZnum != listLostedB.Count) return iErrorCode;
+            if (iSignCount != listLostedB.Count) return iErrorCode;
 
             List<string> listSign = new List<string>();
 
@@ -603,7 +603,7 @@ namespace lorbelio
             List<Signature> listLostedC = new List<Signature>();
             List<string> listDeviceNo = new List<string>();
             SysFun.GbAllTheZ = true;
-            int iXmlZnum = 0;
+            int iLastZnum = 0;
             string sserialNo = "";
             // Runs exactly once. The nested "M" request runs only after "ZZ" has succeeded.
             for (int i = 1; i <= 1; i++)
@@ -679,7 +679,7 @@ namespace lorbelio
                     {
                         // LastZClosureNumber is the highest closure number, so the cache should
                         // hold one file per number from 1 to this value.
-                        iXmlZnum = Convert.ToInt32(((SummaryStatusInfo)ssig).LastZClosureNumber);
+                        iLastZnum = Convert.ToInt32(((SummaryStatusInfo)ssig).LastZClosureNumber);
 
                         #region get serial ID
                         // Cleared so the "M" reply is not confused with the earlier "ZZ" summary
@@ -759,7 +759,7 @@ namespace lorbelio
             SysFun.GbAllTheZ = false;
             // Nothing is recovered unless both the closure count and the serial number were
             // obtained.
-            if (iXmlZnum == 0 || sserialNo.Length == 0)
+            if (iLastZnum == 0 || sserialNo.Length == 0)
             {
                 return iErrorCode;
             }
@@ -773,10 +773,10 @@ namespace lorbelio
             }
 
             #region get from fp
-            if (Directory.GetFiles(path, sserialNo + "_c.txt").Length != iXmlZnum)
+            if (Directory.GetFiles(path, sserialNo + "_c.txt").Length != iLastZnum)
             {
-                List<int> iVaildZfo = new List<int>();
-                for (int num = 1; num <= iXmlZnum; num++)
+                List<int> listZToFetch = new List<int>();
+                for (int num = 1; num <= iLastZnum; num++)
                 {
                     string strNum = "0000" + num;
                     strNum = strNum.Substring(strNum.Length - 4, 4);
@@ -787,7 +787,7 @@ namespace lorbelio
 
                     if (arrFile.Length == 0)
                     {
-                        iVaildZfo.Add(num);
+                        listZToFetch.Add(num);
                     }
                     else if (arrFile.Length > 1)
                     {
@@ -797,7 +797,7 @@ namespace lorbelio
                         {
                             File.Delete(arrFile[n]);
                         }
-                        iVaildZfo.Add(num);
+                        listZToFetch.Add(num);
                     }
                     else
                     {
@@ -806,10 +806,10 @@ namespace lorbelio
                 }
                 //get from fp
 
-                for (int i = 0; i < iVaildZfo.Count; i++)
+                for (int i = 0; i < listZToFetch.Count; i++)
                 {
                     FmuPrinter printObj = new FmuPrinter();
-                    object ssig = iVaildZfo[i].ToString();
+                    object ssig = listZToFetch[i].ToString();
                     string saCommandAckMet = null;
                     SerialPort sPort = null;
                     UdpClient uClient = null;
@@ -1075,8 +1075,8 @@ namespace lorbelio
                 }
                 else
                 {
-                    ComFmuPrinter sBj = new ComFmuPrinter();
-                    sBj.SDNP_REQUEST((Mycom)oDevice, sCommand, ref sObject, true);
+                    ComFmuPrinter comObj = new ComFmuPrinter();
+                    comObj.SDNP_REQUEST((Mycom)oDevice, sCommand, ref sObject, true);
                     if (sObject == null)
                     {
                         return "";
@@ -1117,8 +1117,8 @@ namespace lorbelio
             }
             else
             {
-                ComFmuPrinter sBj = new ComFmuPrinter();
-                sBj.SDNP_REQUEST((Mycom)oDevice, sCommand, ref sObject, true);
+                ComFmuPrinter comObj = new ComFmuPrinter();
+                comObj.SDNP_REQUEST((Mycom)oDevice, sCommand, ref sObject, true);
                 if (sObject == null)
                 {
                     return (Get_ErrorCode(ErrorInfo.ERR_BADARGUMENT));
