@@ -46,8 +46,7 @@ namespace lorbelio
 				long InitialPosition = stream.Position;
 
 				stream.Seek(0,System.IO.SeekOrigin.Begin);
-				int nByte = stream.ReadByte();
-				b1 = Convert.ToByte(nByte);
+				b1 = Convert.ToByte(stream.ReadByte());
 				
 				b2 = Convert.ToByte(stream.ReadByte());
 

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using System.Net;
 using Microsoft.VisualBasic;
 using System.IO;
-using lorbelio;
 
 namespace lorbelio
 {
@@ -460,7 +459,7 @@ namespace lorbelio
                 // "RR" means Check_Valid has finished a refeed. A Z report is printed for the
                 // device's address, FirstRefeed is set back on, and the exception is not rethrown.
                 // oObject comes back null, since the request that met the refeed was not carried out.
-                if (ex.Message.ToString().Trim() == "RR")
+                if (ex.Message.Trim() == "RR")
                 {
                     #region " Loop~Refeeding data "
                     oObject = null;
@@ -469,8 +468,8 @@ namespace lorbelio
                     FirstRefeed = true;
                     #endregion
                 }
-                else if (ex.Message.ToString().Trim() == "VerfiyFailure") { }
-                else if (ex.Message.ToString().Trim() == "14" || ex.Message.ToString().Trim() == "24" || ex.Message.ToString().Trim() == "18")
+                else if (ex.Message.Trim() == "VerfiyFailure") { }
+                else if (ex.Message.Trim() == "14" || ex.Message.Trim() == "24" || ex.Message.Trim() == "18")
                 {
                     FirstRefeed = false;
                     SysFun.PrintZReport(Fetch_DeviceAddress(udpClient));
@@ -488,8 +487,7 @@ namespace lorbelio
                             case "OB": case "1A": case "1B": case "1C": case "1D": case "20": case "23": case "PD":
                                 if (ex.Message != "PD")
                                 {
-                                    string strErrorCode = SysFun.GetErrorInfo(ex.Message.ToString());
-                                    MessageBox.Show(SysFun.GetErrorInfo(ex.Message.ToString()), "DataSign", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                                    MessageBox.Show(SysFun.GetErrorInfo(ex.Message), "DataSign", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                 }
                                 throw new Exception("Sign:" + ex.Message);
                         }
@@ -500,7 +498,7 @@ namespace lorbelio
                     { }
                     else
                     {
-                        string strErrorCode = SysFun.GetErrorInfo(ex.Message.ToString());
+                        string strErrorCode = SysFun.GetErrorInfo(ex.Message);
                         MessageBox.Show(strErrorCode, "DataSign", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                     oObject = null;
@@ -740,11 +738,11 @@ namespace lorbelio
                             {
                                 // Error code "11" is treated as success for every command.
                                 string strErrorMessage = "11";
-                                if (string.Compare(ex.Message.ToString().Trim(), strErrorMessage) == 0) return true;
+                                if (string.Compare(ex.Message.Trim(), strErrorMessage) == 0) return true;
                                 // "RR" comes from the refeed run in Check_Valid and must reach
                                 // SDNP_REQUEST unchanged, because that is where the Z report is
                                 // printed.
-                                if (string.Compare(ex.Message.ToString().Trim(), "RR") == 0) throw new Exception("RR");
+                                if (string.Compare(ex.Message.Trim(), "RR") == 0) throw new Exception("RR");
                                 // While SysFun.GbAllTheZ is set, a code containing "15" or "1F"
                                 // in the exception's message counts as a plain failure rather
                                 // than an error. The stack trace is not searched.
@@ -770,7 +768,7 @@ namespace lorbelio
                     // synced until it answers validly. The command is then retried within the same
                     // seven-attempt budget. On the seventh attempt the method returns false, as
                     // after seven invalid replies.
-                    if (ex.Message.ToString() == "REST")
+                    if (ex.Message == "REST")
                     {
                         this.FSNNumber = 100;
                         while (true) if (SDNP_SYNC(ref udpClient)) { Fetch_FSN(); break; }
@@ -800,11 +798,8 @@ namespace lorbelio
                     iTotal += dataArray[i];
 
 
-            // The high byte is extracted but never used; only the right-hand byte feeds the
-            // result.
-            string st_DataCheckSum = "0000" + Conversion.Hex(iTotal).ToString();
+            string st_DataCheckSum = "0000" + Conversion.Hex(iTotal);
             st_DataCheckSum = st_DataCheckSum.Substring(st_DataCheckSum.Length - 4, 4);
-            string st_DataCheckSumLeft = st_DataCheckSum.Substring(0, 2);
             string st_DataCheckSumRight = st_DataCheckSum.Substring(2, 2);
             int iSum = Convert.ToInt32(st_DataCheckSumRight, 16);
             string LRC = "000" + iSum;
@@ -943,18 +938,15 @@ namespace lorbelio
         }
         byte[] Get_HeaderInfoCommand()
         {
-            byte[] Temp = new byte[] { (byte)'h' };
-            return Temp;
+            return new byte[] { (byte)'h' };
         }
         byte[] Get_TestCommand()
         {
-            byte[] MyBytes = new byte[] { (byte)'F' };
-            return MyBytes;
+            return new byte[] { (byte)'F' };
         }
         byte[] Get_FMUVersionCommand()
         {
-            byte[] MyBytes = new byte[] { (byte)'v' };
-            return MyBytes;
+            return new byte[] { (byte)'v' };
         }
         #region " Set Function Commands"
         byte[] Get_SetDataTimeCommand(object oObject)
@@ -1030,9 +1022,9 @@ namespace lorbelio
         #endregion
 
         #region " Get Function Commands"
-        byte[] Get_ReadDateTimeCommand() { byte[] Temp = new byte[] { (byte)'t' }; return Temp; }
-        byte[] Get_DeviceSerialNumberCommand() { byte[] Temp = new byte[] { (byte)'a' }; return Temp; }
-        byte[] Get_ReadDeviceStatusCommand() { byte[] Temp = new byte[] { (byte)'?' }; return Temp; }
+        byte[] Get_ReadDateTimeCommand() { return new byte[] { (byte)'t' }; }
+        byte[] Get_DeviceSerialNumberCommand() { return new byte[] { (byte)'a' }; }
+        byte[] Get_ReadDeviceStatusCommand() { return new byte[] { (byte)'?' }; }
         #endregion
 
         #region " Godspeed method for all the sections"
@@ -1122,10 +1114,9 @@ namespace lorbelio
                     myCommandDataPacket.Add((byte)cValue[i]);
                 }
             }
-            byte[] s = myCommandDataPacket.ToArray();
-            return s;
+            return myCommandDataPacket.ToArray();
         }
-        byte[] Get_AbortSignBlockCommand() { byte[] MyCommandDataPacket = new byte[] { 0x5E }; return MyCommandDataPacket; }
+        byte[] Get_AbortSignBlockCommand() { return new byte[] { 0x5E }; }
 
         /// <summary>
         /// The payload is '$', then '/', then each element through Convert.ToByte. Chars and small
@@ -1140,13 +1131,11 @@ namespace lorbelio
             {
                 myCommandDataPacket.Add(Convert.ToByte(aObject[i]));
             }
-            byte[] MyCommandDataPacket = myCommandDataPacket.ToArray();
-            return MyCommandDataPacket;
+            return myCommandDataPacket.ToArray();
         }
         byte[] Get_SummaryStatusInfoCommand()
         {
-            byte[] MyCommandDataPacket = new byte[] { 0x5A };
-            return MyCommandDataPacket;
+            return new byte[] { 0x5A };
         }
         byte[] Get_XZReportCommand(object[] aObject) 
         {
@@ -1157,8 +1146,7 @@ namespace lorbelio
             {
                 myCommandDataPacket.Add(Convert.ToByte(aObject[i]));
             }
-            byte[] MyCommandDataPacket = myCommandDataPacket.ToArray();
-            return MyCommandDataPacket;
+            return myCommandDataPacket.ToArray();
         }
         byte[] Get_ReadClosureDataCommand(object[] aObject) 
         {
@@ -1169,8 +1157,7 @@ namespace lorbelio
             {
                 myCommandDataPacket.Add(Convert.ToByte(aObject[i]));
             }
-            byte[] MyCommandDataPacket = myCommandDataPacket.ToArray();
-            return MyCommandDataPacket;
+            return myCommandDataPacket.ToArray();
         }
         byte[] Get_VerifyDevice(object[] aObject)
         {
@@ -1183,8 +1170,7 @@ namespace lorbelio
             {
                 myCommandDataPacket.Add((byte)cValue[i]);
             }
-            byte[] MyCommandDataPacket = myCommandDataPacket.ToArray();
-            return MyCommandDataPacket;
+            return myCommandDataPacket.ToArray();
         }
         #endregion
         #endregion
@@ -1315,7 +1301,7 @@ namespace lorbelio
             }
             catch (Exception e)
             {
-                throw new Exception(e.Message.ToString());
+                throw new Exception(e.Message);
             }
             #endregion
 
@@ -1347,7 +1333,7 @@ namespace lorbelio
             }
             catch (Exception e)
             {
-                throw new Exception(e.Message.ToString());
+                throw new Exception(e.Message);
             }
 
             string mystring = "";
@@ -1420,8 +1406,7 @@ namespace lorbelio
             string[] split_string = st_Message.Split('/');
             string st_Message1 = SysFun.GetErrorCode(split_string[0]);
             if (!string.IsNullOrEmpty(st_Message1)) { throw new Exception(st_Message1); }
-            string st_Return = split_string[3] + split_string[4];
-            return st_Return;
+            return split_string[3] + split_string[4];
         }
         #endregion
 
@@ -1589,7 +1574,7 @@ namespace lorbelio
 
                 #region " Fetch Refeed Date "
                 oReply = null;
-                SDNP_REQUEST(udpClient, "ZZ", ref oReply, true); ;
+                SDNP_REQUEST(udpClient, "ZZ", ref oReply, true);
                 SummaryStatusInfo SummaryStatusInfo;
                 if (oReply != null) SummaryStatusInfo = (SummaryStatusInfo)oReply;
                 else { throw new Exception("Refeed failure"); }
@@ -1609,7 +1594,6 @@ namespace lorbelio
                 }
                 else
                 {
-                    oReply = null;
                     oReply = LZCN.ToString();
                     SDNP_REQUEST(udpClient, "ZR", ref oReply, true);
                     if (oReply != null) mySign = (Signature)oReply;
@@ -1659,7 +1643,6 @@ namespace lorbelio
                     Path3 = Path3 + @"\" + sSerial + @"\" + PrevDate1;
                 }
 
-                List<string> RESULTList = new List<string>();
                 List<string> AFileList = new List<string>();
                 if (Directory.Exists(Path1))
                 {
@@ -1669,31 +1652,27 @@ namespace lorbelio
                     // each match.
                     foreach (string file in Directory.GetFiles(Path1, sSerial + "??????" + strZZZZ + "????_a.txt"))
                     {
-                        string stmpFileName = file;
-                        AFileList.Add(stmpFileName);
+                        AFileList.Add(file);
                     }
                 }
                 if (Directory.Exists(Path2))
                 {
                     foreach (string file in Directory.GetFiles(Path2, sSerial + "??????" + strZZZZ + "????_a.txt"))
                     {
-                        string stmpFileName = file;
-                        AFileList.Add(stmpFileName);
+                        AFileList.Add(file);
                     }
                 }
                 if (Directory.Exists(Path3))
                 {
                     foreach (string file in Directory.GetFiles(Path3, sSerial + "??????" + strZZZZ + "????_a.txt"))
                     {
-                        string stmpFileName = file;
-                        AFileList.Add(stmpFileName);
+                        AFileList.Add(file);
                     }
                 }
 
                 foreach (string aFile in AFileList)
                 {
-                    object spOut = null;
-                    spOut = System.IO.File.ReadAllText(aFile, SysFun.GetEncoding());
+                    object spOut = System.IO.File.ReadAllText(aFile, SysFun.GetEncoding());
                     // Each backup is re-signed as a return. A failed signing leaves spOut null,
                     // and that file is skipped without stopping the rest.
                     SDNP_REQUEST(udpClient, "R", ref spOut, true);
@@ -1721,7 +1700,6 @@ namespace lorbelio
                             mySign.SignDate.Substring(4, 2) + mySign.SignDate.Substring(2, 2) + mySign.SignDate.Substring(0, 2) + mySign.SignTime.Substring(0, 4) + " " + mySign.DeviceSerialNumber);
                             fs.Close(); fs.Dispose();
                         }
-                        RESULTList.Add(bFile);
                     }
                 }
                 #endregion
@@ -1841,7 +1819,7 @@ namespace lorbelio
         /// </summary>
         byte[] Fetch_FrameSequenceNumber(int iNumber)
         {
-            string st_Format = "0000" + Conversion.Hex(iNumber).ToString();
+            string st_Format = "0000" + Conversion.Hex(iNumber);
             st_Format = st_Format.Substring(st_Format.Length - 4, 4);
             string st_FormatL = st_Format.Substring(0, 2);
             string st_FormatR = st_Format.Substring(2, 2);
@@ -1858,9 +1836,9 @@ namespace lorbelio
             byte[] mybytes = null;
             switch (iStatus)
             {
-                case 0: mybytes = new byte[] { (byte)0x00, (byte)0x00 }; break;
-                case 1: mybytes = new byte[] { (byte)0x11, (byte)0x00 }; break;
-                case 2: mybytes = new byte[] { (byte)0x21, (byte)0x00 }; break;
+                case 0: mybytes = new byte[] { 0x00, 0x00 }; break;
+                case 1: mybytes = new byte[] { 0x11, 0x00 }; break;
+                case 2: mybytes = new byte[] { 0x21, 0x00 }; break;
             }
             return mybytes;
         }
@@ -1871,7 +1849,7 @@ namespace lorbelio
         byte[] Fetch_DataLen(byte[] dataArray)
         {
             int iDataLength = dataArray == null ? 0 : dataArray.Length;
-            string st_DataLength = "0000" + Conversion.Hex(iDataLength).ToString();
+            string st_DataLength = "0000" + Conversion.Hex(iDataLength);
             st_DataLength = st_DataLength.Substring(st_DataLength.Length - 4, 4);
             string st_DataLengthLeft = st_DataLength.Substring(0, 2);
             string st_DataLengthRight = st_DataLength.Substring(2, 2);
@@ -1889,10 +1867,10 @@ namespace lorbelio
             if (dataArray != null)
                 for (int i = 0; i < dataArray.Length; i++)
                     iTotal += dataArray[i];
-            iTotal += Convert.ToInt32("0xAA55", 16);
+            iTotal += 0xAA55;
 
             // Padding and taking the last four hex digits drops any carry above 16 bits.
-            string st_DataCheckSum = "0000" + Conversion.Hex(iTotal).ToString();
+            string st_DataCheckSum = "0000" + Conversion.Hex(iTotal);
             st_DataCheckSum = st_DataCheckSum.Substring(st_DataCheckSum.Length - 4, 4);
             string st_DataCheckSumLeft = st_DataCheckSum.Substring(0, 2);
             string st_DataCheckSumRight = st_DataCheckSum.Substring(2, 2);

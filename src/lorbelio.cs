@@ -111,18 +111,18 @@ namespace lorbelio
                     comDevice.BaudRate = 115200;
                     comDevice.ByteSize = 8;
                     comDevice.Open();
-                    iErrCode = ExecuteCommand((object)comDevice, sDevice, sABCDirectory, sCommand, sNote, encoding, ref sSign, ref sAFilePath, ref sBFilePath);
+                    iErrCode = ExecuteCommand(comDevice, sDevice, sABCDirectory, sCommand, sNote, encoding, ref sSign, ref sAFilePath, ref sBFilePath);
                 }
                 else
                 {
                     uClient = new UdpClient(sDevice, 24222);
                     uClient.Connect(IPAddress.Parse(sDevice), 24222);
-                    iErrCode = ExecuteCommand((object)uClient, sDevice, sABCDirectory, sCommand, sNote, encoding, ref sSign, ref sAFilePath, ref sBFilePath);
+                    iErrCode = ExecuteCommand(uClient, sDevice, sABCDirectory, sCommand, sNote, encoding, ref sSign, ref sAFilePath, ref sBFilePath);
                     // The UDP client is closed here rather than in finally.
                     uClient.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // The device could not be reached: a bad address, a port that will not open, a failed
                 // connect.
@@ -189,7 +189,7 @@ namespace lorbelio
         public short FSL_GetLostB(string sABCDirectory, string sDevice)//补签名
         {
             #region invalid argument check
-            short iErrorCode = 0;
+            short iErrorCode = Get_ErrorCode(ErrorInfo.ERR_SUCCESS);
             // Assigned before the directory check because SysFun reads this static value when it
             // builds paths.
             SysFun.BackupPosition1 = sABCDirectory;
@@ -210,7 +210,6 @@ namespace lorbelio
             // gives the number of signatures to fetch.
             for (int i = 1; i <= 1; i++)
             {
-                FmuPrinter printObj = new FmuPrinter();
                 object ssig = i.ToString();
                 string saCommandAckMet = null;
                 SerialPort sPort = null;
@@ -240,17 +239,17 @@ namespace lorbelio
                         comDevice.BaudRate = 115200;
                         comDevice.ByteSize = 8;
                         comDevice.Open();
-                        saCommandAckMet = ExecuteMCommand((object)comDevice, "$", ref ssig, true);
+                        saCommandAckMet = ExecuteMCommand(comDevice, "$", ref ssig, true);
                     }
                     else
                     {
                         uClient = new UdpClient(sDevice, 24222);
                         uClient.Connect(IPAddress.Parse(sDevice), 24222);
-                        saCommandAckMet = ExecuteMCommand((object)uClient, "$", ref ssig, true);
+                        saCommandAckMet = ExecuteMCommand(uClient, "$", ref ssig, true);
                         uClient.Close();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                 }
@@ -297,7 +296,6 @@ namespace lorbelio
             // position by position, so listIndex[j] is the index of listLostedB[j].
             for (int i = 1; i <= iSignCount; i++)
             {
-                FmuPrinter printObj = new FmuPrinter();
                 object ssig = i.ToString();
                 string saCommandAckMet = null;
                 SerialPort sPort = null;
@@ -327,17 +325,17 @@ namespace lorbelio
                         comDevice.BaudRate = 115200;
                         comDevice.ByteSize = 8;
                         comDevice.Open();
-                        saCommandAckMet = ExecuteMCommand((object)comDevice, "$", ref ssig, true);
+                        saCommandAckMet = ExecuteMCommand(comDevice, "$", ref ssig, true);
                     }
                     else
                     {
                         uClient = new UdpClient(sDevice, 24222);
                         uClient.Connect(IPAddress.Parse(sDevice), 24222);
-                        saCommandAckMet = ExecuteMCommand((object)uClient, "$", ref ssig, true);
+                        saCommandAckMet = ExecuteMCommand(uClient, "$", ref ssig, true);
                         uClient.Close();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                 }
@@ -375,8 +373,6 @@ namespace lorbelio
             // Files are written only when every index returned a signature. A partial set writes
             // nothing and still returns the current code.
             if (iSignCount != listLostedB.Count) return iErrorCode;
-
-            List<string> listSign = new List<string>();
 
             int iIndex = 0;
             foreach (Signature s in listLostedB)
@@ -420,7 +416,6 @@ namespace lorbelio
                 fileStream.Dispose();
                 fileStream = null;
 
-                listSign.Add(s.Sign);
             }
             return iErrorCode;
         }
@@ -467,17 +462,17 @@ namespace lorbelio
                     comDevice.BaudRate = 115200;
                     comDevice.ByteSize = 8;
                     comDevice.Open();
-                    ret = ExecuteMCommand((object)comDevice, "VERSION", ref iRetStatus, true);
+                    ret = ExecuteMCommand(comDevice, "VERSION", ref iRetStatus, true);
                 }
                 else
                 {
                     uClient = new UdpClient(sDevice, 24222);
                     uClient.Connect(IPAddress.Parse(sDevice), 24222);
-                    ret = ExecuteMCommand((object)uClient, "VERSION", ref iRetStatus, true);
+                    ret = ExecuteMCommand(uClient, "VERSION", ref iRetStatus, true);
                     uClient.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
             }
@@ -541,17 +536,17 @@ namespace lorbelio
                     comDevice.BaudRate = 115200;
                     comDevice.ByteSize = 8;
                     comDevice.Open();
-                    ret = ExecuteMCommand((object)comDevice, "STATUS", ref iRetStatus, true);
+                    ret = ExecuteMCommand(comDevice, "STATUS", ref iRetStatus, true);
                 }
                 else
                 {
                     uClient = new UdpClient(sDevice, 24222);
                     uClient.Connect(IPAddress.Parse(sDevice), 24222);
-                    ret = ExecuteMCommand((object)uClient, "STATUS", ref iRetStatus, true);
+                    ret = ExecuteMCommand(uClient, "STATUS", ref iRetStatus, true);
                     uClient.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
             }
@@ -592,7 +587,7 @@ namespace lorbelio
         public short FSL_GetLostC(string sABCDirectory, string sDevice)
         {
             #region invalid argument check
-            short iErrorCode = 0;
+            short iErrorCode = Get_ErrorCode(ErrorInfo.ERR_SUCCESS);
             SysFun.BackupPosition1 = sABCDirectory;
             if (sABCDirectory == null || !Directory.Exists(sABCDirectory))
             {
@@ -600,7 +595,6 @@ namespace lorbelio
             }
             #endregion invalid argument check
 
-            List<Signature> listLostedC = new List<Signature>();
             List<string> listDeviceNo = new List<string>();
             SysFun.GbAllTheZ = true;
             int iLastZnum = 0;
@@ -608,7 +602,6 @@ namespace lorbelio
             // Runs exactly once. The nested "M" request runs only after "ZZ" has succeeded.
             for (int i = 1; i <= 1; i++)
             {
-                FmuPrinter printObj = new FmuPrinter();
                 object ssig = i.ToString();
                 string saCommandAckMet = null;
                 SerialPort sPort = null;
@@ -638,17 +631,17 @@ namespace lorbelio
                         comDevice.BaudRate = 115200;
                         comDevice.ByteSize = 8;
                         comDevice.Open();
-                        saCommandAckMet = ExecuteMCommand((object)comDevice, "ZZ", ref ssig, true);
+                        saCommandAckMet = ExecuteMCommand(comDevice, "ZZ", ref ssig, true);
                     }
                     else
                     {
                         uClient = new UdpClient(sDevice, 24222);
                         uClient.Connect(IPAddress.Parse(sDevice), 24222);
-                        saCommandAckMet = ExecuteMCommand((object)uClient, "ZZ", ref ssig, true);
+                        saCommandAckMet = ExecuteMCommand(uClient, "ZZ", ref ssig, true);
                         uClient.Close();
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                 }
@@ -710,17 +703,17 @@ namespace lorbelio
                                 comDevice.BaudRate = 115200;
                                 comDevice.ByteSize = 8;
                                 comDevice.Open();
-                                saCommandAckMet = ExecuteMCommand((object)comDevice, "M", ref ssig, true);
+                                saCommandAckMet = ExecuteMCommand(comDevice, "M", ref ssig, true);
                             }
                             else
                             {
                                 uClient = new UdpClient(sDevice, 24222);
                                 uClient.Connect(IPAddress.Parse(sDevice), 24222);
-                                saCommandAckMet = ExecuteMCommand((object)uClient, "M", ref ssig, true);
+                                saCommandAckMet = ExecuteMCommand(uClient, "M", ref ssig, true);
                                 uClient.Close();
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                         }
@@ -808,7 +801,6 @@ namespace lorbelio
 
                 for (int i = 0; i < listZToFetch.Count; i++)
                 {
-                    FmuPrinter printObj = new FmuPrinter();
                     object ssig = listZToFetch[i].ToString();
                     string saCommandAckMet = null;
                     SerialPort sPort = null;
@@ -839,17 +831,17 @@ namespace lorbelio
                             comDevice.BaudRate = 115200;
                             comDevice.ByteSize = 8;
                             comDevice.Open();
-                            saCommandAckMet = ExecuteMCommand((object)comDevice, "ZR", ref ssig, true);
+                            saCommandAckMet = ExecuteMCommand(comDevice, "ZR", ref ssig, true);
                         }
                         else
                         {
                             uClient = new UdpClient(sDevice, 24222);
                             uClient.Connect(IPAddress.Parse(sDevice), 24222);
-                            saCommandAckMet = ExecuteMCommand((object)uClient, "ZR", ref ssig, true);
+                            saCommandAckMet = ExecuteMCommand(uClient, "ZR", ref ssig, true);
                             uClient.Close();
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
                     }
@@ -953,7 +945,7 @@ namespace lorbelio
                     comDevice.BaudRate = 115200;
                     comDevice.ByteSize = 8;
                     comDevice.Open();
-                    ret = ExecuteMCommand((object)comDevice, "M", ref iRetStatus, true);
+                    ret = ExecuteMCommand(comDevice, "M", ref iRetStatus, true);
                     // iRetStatus must be non-null here. If it is null, the catch below returns 3
                     // and sMachineNo stays unchanged.
                     sMachineNo = iRetStatus.ToString();
@@ -962,12 +954,12 @@ namespace lorbelio
                 {
                     uClient = new UdpClient(sDevice, 24222);
                     uClient.Connect(IPAddress.Parse(sDevice), 24222);
-                    ret = ExecuteMCommand((object)uClient, "M", ref iRetStatus, true);
+                    ret = ExecuteMCommand(uClient, "M", ref iRetStatus, true);
                     sMachineNo = iRetStatus.ToString();
                     uClient.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 iErrorCode = Get_ErrorCode(ErrorInfo.ERR_COMMUNICATION_ERROR);
             }
