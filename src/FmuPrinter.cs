@@ -808,7 +808,7 @@ namespace lorbelio
         }
 #endregion
 
-#region "指整座封包 "
+#region " Command packets "
 
         #region " Command SendCommand() "
         /// <summary>
@@ -1027,7 +1027,7 @@ namespace lorbelio
         byte[] Get_ReadDeviceStatusCommand() { return new byte[] { (byte)'?' }; }
         #endregion
 
-        #region " Godspeed method for all the sections"
+        #region " Common methods for all the sections "
         /// <summary>
         /// Block type "0" is used for sales and "1" for returns. Any other value returns null, and
         /// SDNP_SEND_REQUEST then fails on the null payload.
@@ -1410,7 +1410,7 @@ namespace lorbelio
         }
         #endregion
 
-        #region " Godspeed method for all the sections "
+        #region " Common methods for all the sections "
         bool Get_BeginSignBlockValid(ref UdpClient udpClient, byte[] receiveData)
         {
             try
